@@ -698,5 +698,74 @@ namespace SetupLibrary
         }
     }
 
+    /// <summary>
+    /// Mirrors the native WINTRUST_DATA, fields in native order, typed with the enums of PInvoke.cs.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct WINTRUST_DATA
+    {
+        public uint cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public UiChoice dwUIChoice;
+        public RevocationCheckFlags fdwRevocationChecks;
+        public UnionChoice dwUnionChoice;
+        public IntPtr pFile;
+        public StateAction dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public TrustProviderFlags dwProvFlags;
+        public UIContext dwUIContext;
+    }
+
+    /// <summary>
+    /// Verifies a file's Authenticode signature through wintrust.dll. Where that library is
+    /// missing the call throws, and the caller refuses the file.
+    /// </summary>
+    internal static class AuthenticodeTools
+    {
+        [DllImport("wintrust.dll", ExactSpelling = true, SetLastError = false, CharSet = CharSet.Unicode)]
+        private static extern uint WinVerifyTrust(IntPtr hwnd, IntPtr pgActionID, IntPtr pWVTData);
+
+        /// <summary>
+        /// True only when WinVerifyTrust returns 0 for the file with no UI and no revocation check.
+        /// </summary>
+        internal static bool IsTrusted(string fileName)
+        {
+            Guid actionId = new Guid("{00AAC56B-CD44-11d0-8CC2-00C04FC295EE}"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO(fileName, Guid.Empty);
+            IntPtr pActionId = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Guid)));
+            IntPtr pFileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            IntPtr pData = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA)));
+            try
+            {
+                Marshal.StructureToPtr(actionId, pActionId, false);
+                Marshal.StructureToPtr(fileInfo, pFileInfo, false);
+                WINTRUST_DATA data = new WINTRUST_DATA()
+                {
+                    cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA)),
+                    dwUIChoice = UiChoice.NoUI,
+                    fdwRevocationChecks = RevocationCheckFlags.None,
+                    dwUnionChoice = UnionChoice.File,
+                    pFile = pFileInfo,
+                    dwStateAction = StateAction.Ignore,
+                    dwProvFlags = TrustProviderFlags.RevocationCheckNone,
+                    dwUIContext = UIContext.Execute
+                };
+                Marshal.StructureToPtr(data, pData, false);
+                return WinVerifyTrust(IntPtr.Zero, pActionId, pData) == 0;
+            }
+            finally
+            {
+                // The marshaled file info owns a copy of the path string, freed by DestroyStructure.
+                Marshal.DestroyStructure(pFileInfo, typeof(WINTRUST_FILE_INFO));
+                Marshal.FreeHGlobal(pFileInfo);
+                Marshal.FreeHGlobal(pData);
+                Marshal.FreeHGlobal(pActionId);
+                fileInfo.Dispose();
+            }
+        }
+    }
+
     #endregion
 }

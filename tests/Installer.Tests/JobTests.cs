@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Installer.Tests {
+    /// <summary>
+    /// Each job run as a child process. Outside Windows the chosen batch script cannot start, so a
+    /// job is seen by the script it hands to Invoke.Object and by what it records.
+    /// </summary>
+    public class JobTests {
+        static readonly string UninstallKey = Parameters.ProgramUninstallSubKey;
+        static readonly string InstallerKey = Parameters.ProgramInstallerSubKey;
+
+        [Fact]
+        public void BadArgumentsExitWithMinusTwoBeforeExtraction() {
+            foreach (string arguments in new[] { "job", "job=install job=update" }) {
+                var run = Sandbox.RunInstaller(Sandbox.NewFolder(), arguments);
+                Assert.Equal(254, run.ExitCode);
+                Assert.Contains(run.Log, line => line.Contains("Parse Arguments Fail"));
+                Assert.DoesNotContain(run.Log, line => line.Contains("Copy Embedded File") || line.Contains("Invoke Object"));
+                Assert.False(Directory.Exists(Sandbox.InstallerTempDir));
+            }
+        }
+
+        [Fact]
+        public void InstallRunsSilentInstallAndRecordsPreInstall() {
+            string registry = Sandbox.NewFolder();
+            var run = Sandbox.RunInstaller(registry, "job=install launch=true edition=lite preinstall=true");
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(new[] { "silentinstall.bat" }, Sandbox.Invoked(run.Log));
+            string values = File.ReadAllText(Directory.GetFiles(registry, "values.xml", SearchOption.AllDirectories).Single());
+            Assert.Contains($"name=\"{Parameters.PreInstallSubKey}\"", values);
+            Assert.Contains($">{Parameters.PreInstallTrue}<", values);
+            Assert.False(Directory.Exists(Sandbox.InstallerTempDir));
+        }
+
+        [Fact]
+        public void UninstallRunsSilentUninstall() {
+            var run = Sandbox.RunInstaller(Sandbox.NewFolder(), "job=uninstall");
+            Assert.Equal(new[] { "silentuninstall.bat" }, Sandbox.Invoked(run.Log));
+            Assert.DoesNotContain(run.Log, line => line.Contains("[DEBUG]"));
+        }
+
+        [Fact]
+        public void UpdateRunsSilentReinstallFirstAndStopsWhenItFails() {
+            var run = Sandbox.RunInstaller(Sandbox.NewFolder(), "job=update");
+            Assert.Equal(new[] { "silentreinstall.bat" }, Sandbox.Invoked(run.Log));
+        }
+
+        [Fact]
+        public void AutoDetectWithNothingInstalledRunsInteractiveInstall() {
+            var run = Sandbox.RunInstaller(Sandbox.NewFolder(), "");
+            Assert.Equal(new[] { "interactiveinstall.bat" }, Sandbox.Invoked(run.Log));
+        }
+
+        [Fact]
+        public void AutoDetectUpgradesAnOlderInstall() {
+            Sandbox.Seed((InstallerKey, Parameters.DisplayVersionSubKey, "0.9.0"), (UninstallKey, Parameters.DisplayVersionSubKey, "0.9.0"));
+            string registry = Sandbox.CopyRegistry();
+            Sandbox.Clear(InstallerKey, UninstallKey);
+            var run = Sandbox.RunInstaller(registry, "");
+            Assert.Contains(run.Log, line => line.Contains("isInstalled: True, isUpdatable: True"));
+            Assert.Equal(new[] { "silentreinstall.bat" }, Sandbox.Invoked(run.Log));
+        }
+
+        [Fact]
+        public void AutoDetectWithCurrentUltimateCopiesLocalPackageThenRunsInteractiveInstall() {
+            string localPackage = Path.Combine(Sandbox.NewFolder(), "installed.msi");
+            File.WriteAllText(localPackage, "installed package");
+            Sandbox.Seed((InstallerKey, Parameters.LocalPackageSubKey, localPackage), (UninstallKey, Parameters.DisplayVersionSubKey, "1.0.0"), (UninstallKey, "DisplayName", "TX Mascot"));
+            string registry = Sandbox.CopyRegistry();
+            Sandbox.Clear(InstallerKey, UninstallKey);
+            var run = Sandbox.RunInstaller(registry, "");
+            Assert.Contains(run.Log, line => line.Contains("isUpdatable: False, isLegacyEdition: False, isLiteEdition: False"));
+            Assert.Contains(run.Log, line => line.Contains($"Copy Local Package, Path, {localPackage}, Result: True"));
+            Assert.Equal(new[] { "interactiveinstall.bat" }, Sandbox.Invoked(run.Log));
+        }
+
+        [Fact]
+        public void LoggerWritesDebugLinesOnlyWithDebugOn() {
+            Sandbox.Seed((Parameters.ProgramRegSubKey, "Debug", "On"));
+            string registry = Sandbox.CopyRegistry();
+            Sandbox.Clear(Parameters.ProgramRegSubKey);
+            var run = Sandbox.RunInstaller(registry, "job=uninstall");
+            Assert.Contains(run.Log, line => line.Contains("[DEBUG] Copy Embedded File"));
+        }
+    }
+}
