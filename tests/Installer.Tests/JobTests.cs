@@ -56,9 +56,7 @@ namespace Installer.Tests {
 
         [Fact]
         public void AutoDetectUpgradesAnOlderInstall() {
-            Sandbox.Seed((InstallerKey, Parameters.DisplayVersionSubKey, "0.9.0"), (UninstallKey, Parameters.DisplayVersionSubKey, "0.9.0"));
-            string registry = Sandbox.CopyRegistry();
-            Sandbox.Clear(InstallerKey, UninstallKey);
+            string registry = Sandbox.RegistryWith((InstallerKey, Parameters.DisplayVersionSubKey, "0.9.0"), (UninstallKey, Parameters.DisplayVersionSubKey, "0.9.0"));
             var run = Sandbox.RunInstaller(registry, "");
             Assert.Contains(run.Log, line => line.Contains("isInstalled: True, isUpdatable: True"));
             Assert.Equal(new[] { "silentreinstall.bat" }, Sandbox.Invoked(run.Log));
@@ -68,9 +66,7 @@ namespace Installer.Tests {
         public void AutoDetectWithCurrentUltimateCopiesLocalPackageThenRunsInteractiveInstall() {
             string localPackage = Path.Combine(Sandbox.NewFolder(), "installed.msi");
             File.WriteAllText(localPackage, "installed package");
-            Sandbox.Seed((InstallerKey, Parameters.LocalPackageSubKey, localPackage), (UninstallKey, Parameters.DisplayVersionSubKey, "1.0.0"), (UninstallKey, "DisplayName", "TX Mascot"));
-            string registry = Sandbox.CopyRegistry();
-            Sandbox.Clear(InstallerKey, UninstallKey);
+            string registry = Sandbox.RegistryWith((InstallerKey, Parameters.LocalPackageSubKey, localPackage), (UninstallKey, Parameters.DisplayVersionSubKey, "1.0.0"), (UninstallKey, "DisplayName", "TX Mascot"));
             var run = Sandbox.RunInstaller(registry, "");
             Assert.Contains(run.Log, line => line.Contains("isUpdatable: False, isLegacyEdition: False, isLiteEdition: False"));
             Assert.Contains(run.Log, line => line.Contains($"Copy Local Package, Path, {localPackage}, Result: True"));
@@ -79,9 +75,7 @@ namespace Installer.Tests {
 
         [Fact]
         public void LoggerWritesDebugLinesOnlyWithDebugOn() {
-            Sandbox.Seed((Parameters.ProgramRegSubKey, "Debug", "On"));
-            string registry = Sandbox.CopyRegistry();
-            Sandbox.Clear(Parameters.ProgramRegSubKey);
+            string registry = Sandbox.RegistryWith((Parameters.ProgramRegSubKey, "Debug", "On"));
             var run = Sandbox.RunInstaller(registry, "job=uninstall");
             Assert.Contains(run.Log, line => line.Contains("[DEBUG] Copy Embedded File"));
         }

@@ -42,17 +42,17 @@ namespace Installer.Tests {
         }
 
         /// <summary>
-        /// A fresh registry folder holding a copy of what this process seeded.
+        /// A fresh registry folder holding only the given values, for a child run.
         /// </summary>
-        internal static string CopyRegistry() {
+        internal static string RegistryWith(params (string Key, string Name, string Value)[] values) {
+            Seed(values);
             string folder = NewFolder();
-            if (Directory.Exists(RegistryPath)) {
-                foreach (string file in Directory.GetFiles(RegistryPath, "*", SearchOption.AllDirectories)) {
-                    string target = folder + file.Substring(RegistryPath.Length);
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    File.Copy(file, target);
-                }
+            foreach (string file in Directory.GetFiles(RegistryPath, "*", SearchOption.AllDirectories)) {
+                string target = folder + file.Substring(RegistryPath.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
             }
+            Clear(values.Select(value => value.Key).Distinct().ToArray());
             return folder;
         }
 
