@@ -41,7 +41,9 @@ namespace Installer {
 
         /// <summary>
         /// Any early return or exception still reaches finally, which closes the lock and deletes
-        /// the temp folder. A null job (no "job=" argument) selects the auto-detect branch.
+        /// the temp folder when this run holds the lock; a run that could not take it leaves the
+        /// folder to the one that holds it. A null job (no "job=" argument) selects the
+        /// auto-detect branch.
         /// </summary>
         static bool Install(string job, string launch, string edition, string preinstall) {
             bool result = false;
@@ -119,7 +121,8 @@ namespace Installer {
                 if (lockFile != null)
                     lockFile.Close();
                 lockFile?.Dispose();
-                FileSystem.DeleteFolder(Parameters.ProgramTempDir);
+                if (lockFile != null)
+                    FileSystem.DeleteFolder(Parameters.ProgramTempDir);
             }
             return result;
         }

@@ -19,8 +19,8 @@ namespace SetupLibrary {
 
         /// <summary>
         /// "runas" needs UseShellExecute and shows the elevation prompt; declining it throws and
-        /// yields false. Blocks until the elevated process exits, and only exit code 0 counts as
-        /// success.
+        /// yields false. Blocks until the elevated process exits, and only exit code 1, the
+        /// Installer's success, counts as success.
         /// </summary>
         internal static bool ExecuteAs(string fileName, string arguments) {
             bool result = false;
@@ -38,7 +38,7 @@ namespace SetupLibrary {
                     process.StartInfo = startInfo;
                     process.Start();
                     process.WaitForExit();
-                    result = process.ExitCode == 0;
+                    result = process.ExitCode == 1;
                 }
             } catch (Exception e) {
                 Logger.WriteLine(Logger.Loglevel.ERROR, "Execute As Admin Fail, Reason:\n{0}", e.ToString());

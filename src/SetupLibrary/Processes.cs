@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Security.Principal;
@@ -45,9 +47,12 @@ namespace SetupLibrary
         {
             try
             {
-                WindowsIdentity identity = new WindowsIdentity(WindowsIdentity.GetCurrent().Token);
-                Logger.WriteLine(Logger.Loglevel.INFO, string.Format("Check Session Success, Result: {0}", identity.IsSystem));
-                return identity.IsSystem;
+                using (WindowsIdentity current = WindowsIdentity.GetCurrent())
+                using (WindowsIdentity identity = new WindowsIdentity(current.Token))
+                {
+                    Logger.WriteLine(Logger.Loglevel.INFO, string.Format("Check Session Success, Result: {0}", identity.IsSystem));
+                    return identity.IsSystem;
+                }
             }
             catch (Exception ex)
             {
@@ -483,8 +488,9 @@ namespace SetupLibrary
         public static readonly List<string> CN_BRIVERIA_List = new List<string> { @"ObroDor Computer Inc.", @"OBRODOR COMPUTER INCORPORATION" };
 
         /// <summary>
-        /// Holds paths that passed verification. A later call for the same path, compared ignoring
-        /// case, returns true without reading the file again for the life of the process. Failed
+        /// Holds "path|SHA-256" of files that passed verification. A later call for the same path,
+        /// compared ignoring case, with the same content returns true without checking the
+        /// signature again for the life of the process; a replaced file is checked again. Failed
         /// checks are never stored.
         /// </summary>
         public static List<string> CheckedFile = new List<string>();
@@ -496,9 +502,11 @@ namespace SetupLibrary
         public static bool IsSignLegal(string filePath, object legalCN)
         {
             Logger.WriteLine(Logger.Loglevel.DEBUG, string.Format("Start verified file : {0}", filePath));
+            string fileKey;
             try
             {
-                if (CheckedFile.Any(x => string.Equals(x, filePath, StringComparison.OrdinalIgnoreCase)))
+                fileKey = filePath + "|" + FileHash(filePath);
+                if (CheckedFile.Any(x => string.Equals(x, fileKey, StringComparison.OrdinalIgnoreCase)))
                 {
                     Logger.WriteLine(Logger.Loglevel.DEBUG, string.Format("File verified OK (Exist) : {0}", filePath));
                     return true;
@@ -564,11 +572,20 @@ namespace SetupLibrary
                 return false;
             }
 
-            // Reached only after every check has passed, and only once per path, since cached
-            // paths return earlier.
-            CheckedFile.Add(filePath);
+            // Reached only after every check has passed, and only once per path and content, since
+            // cached ones return earlier.
+            CheckedFile.Add(fileKey);
             Logger.WriteLine(Logger.Loglevel.DEBUG, string.Format("File verified OK : {0}", filePath));
             return true;
+        }
+
+        private static string FileHash(string filePath)
+        {
+            using (SHA256 sha256 = SHA256.Create())
+            using (FileStream stream = File.OpenRead(filePath))
+            {
+                return BitConverter.ToString(sha256.ComputeHash(stream));
+            }
         }
 
         /// <summary>

@@ -103,9 +103,10 @@ namespace SetupLibrary
             try
             {
                 var registryBaseKey = RegistryKey.OpenBaseKey(registryHive, registryView);
-                var registryKey = registryBaseKey.OpenSubKey(regSubKey);
-
-                return registryKey.GetSubKeyNames();
+                using (var registryKey = registryBaseKey.OpenSubKey(regSubKey))
+                {
+                    return registryKey.GetSubKeyNames();
+                }
             }
             catch (Exception ex)
             {
@@ -179,9 +180,10 @@ namespace SetupLibrary
             try
             {
                 var registryBaseKey = RegistryKey.OpenBaseKey(registryHive, registryView);
-                var registryKey = registryBaseKey.OpenSubKey(regSubKey);
-
-                return (registryKey != null);
+                using (var registryKey = registryBaseKey.OpenSubKey(regSubKey))
+                {
+                    return (registryKey != null);
+                }
             }
             catch (Exception ex)
             {
@@ -258,14 +260,15 @@ namespace SetupLibrary
                     return defaultValue;
 
                 var registryBaseKey = RegistryKey.OpenBaseKey(registryHive, registryView);
-                var registryKey = registryBaseKey.OpenSubKey(regSubKey, true);
+                using (var registryKey = registryBaseKey.OpenSubKey(regSubKey, true))
+                {
+                    if (registryKey.GetValue(key) == null)
+                        return defaultValue;
 
-                if (registryKey.GetValue(key) == null)
-                    return defaultValue;
+                    registryKey.DeleteValue(key);
 
-                registryKey.DeleteValue(key);
-
-                return true;
+                    return true;
+                }
             }
             catch (Exception ex)
             {
@@ -332,10 +335,13 @@ namespace SetupLibrary
         internal static bool DeleteUnusedRegistry(string regSubKey, bool defaultValue, bool recursive, List<string> usedSubKey)
         {
             bool success = true;
-            var subKeys =
+            string[] subKeys;
+            using (var registryKey =
                 RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
-                    .OpenSubKey(regSubKey)
-                    .GetSubKeyNames();
+                    .OpenSubKey(regSubKey))
+            {
+                subKeys = registryKey.GetSubKeyNames();
+            }
 
             foreach (string subKey in subKeys)
             {

@@ -43,6 +43,23 @@ namespace Installer.Tests {
         }
 
         [Fact]
+        public void ARunThatCannotTakeTheLockLeavesTheHoldersFilesInPlace() {
+            string extracted = Path.Combine(Parameters.ProgramTempDir, "silentuninstall.bat");
+            Directory.CreateDirectory(Parameters.ProgramTempDir);
+            try {
+                // Mono keeps FileShare.None within one process, so the second run is this process's.
+                using (new FileStream(Path.Combine(Parameters.ProgramTempDir, ".lock"), FileMode.Create, FileAccess.Write, FileShare.None)) {
+                    File.WriteAllText(extracted, "running");
+                    Assert.Equal(0, AppDomain.CreateDomain("second").ExecuteAssembly(typeof(Parameters).Assembly.Location, new[] { "job=uninstall" }));
+                }
+                Assert.Equal("running", File.ReadAllText(extracted));
+            } finally {
+                if (Directory.Exists(Parameters.ProgramTempDir))
+                    Directory.Delete(Parameters.ProgramTempDir, true);
+            }
+        }
+
+        [Fact]
         public void UpdateRunsSilentReinstallFirstAndStopsWhenItFails() {
             var run = Sandbox.RunInstaller(Sandbox.NewFolder(), "job=update");
             Assert.Equal(new[] { "silentreinstall.bat" }, Sandbox.Invoked(run.Log));
