@@ -61,12 +61,12 @@ namespace SetupLibrary
             if (level == Loglevel.DEBUG && !Registry.DebugEnable)
                 return;
             // Line shape: "[local time with UTC offset][pid][LEVEL] message".
-            string str = string.Format("{0}{1}[{2}] {3}", (object)Time(), (object)Pid(), (object)level, (object)log);
+            string str = string.Format("{0}{1}[{2}] {3}", Time(), Pid(), level, log);
             WriteTraceLog(str);
             // Released in WriteLogFile's finally after the background append. The two halves must
             // stay paired, or the next write blocks forever or appends overlap.
             SemaphoreSlim.Wait();
-            System.Threading.Tasks.Task.Run((Action)(() => WriteLogFile(str)));
+            System.Threading.Tasks.Task.Run(() => WriteLogFile(str));
         }
 
         internal static void WriteLine(Loglevel level, string log, params object[] arg)
@@ -76,12 +76,12 @@ namespace SetupLibrary
 
         private static string Time()
         {
-            return string.Format("[{0}]", (object)DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"));
+            return string.Format("[{0}]", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"));
         }
 
         private static string Pid()
         {
-            return string.Format("[{0}]", (object)Process.GetCurrentProcess().Id);
+            return string.Format("[{0}]", Process.GetCurrentProcess().Id);
         }
 
         /// <summary>
@@ -115,9 +115,9 @@ namespace SetupLibrary
             {
                 // Elevated and non-elevated runs write separate files, e.g. "Setup_<version>.log"
                 // versus "Setup_<version>-u.log".
-                if (Logger.IsAdmin())
-                    return Path.Combine(Logger.LogFolder, string.Format("{0}_{1}.log", (object)Logger.LogPrefix, (object)Assembly.GetExecutingAssembly().GetName().Version));
-                return Path.Combine(Logger.LogFolder, string.Format("{0}_{1}-u.log", (object)Logger.LogPrefix, (object)Assembly.GetExecutingAssembly().GetName().Version));
+                if (IsAdmin())
+                    return Path.Combine(LogFolder, string.Format("{0}_{1}.log", LogPrefix, Assembly.GetExecutingAssembly().GetName().Version));
+                return Path.Combine(LogFolder, string.Format("{0}_{1}-u.log", LogPrefix, Assembly.GetExecutingAssembly().GetName().Version));
             }
         }
 
@@ -125,11 +125,11 @@ namespace SetupLibrary
         {
             try
             {
-                File.AppendAllText(LogPath, string.Format("{0}{1}", (object)value, (object)Environment.NewLine));
+                File.AppendAllText(LogPath, string.Format("{0}{1}", value, Environment.NewLine));
             }
             catch (Exception ex)
             {
-                WriteTraceLog(string.Format("{0} Write Log File Fail, Reason:\n{1}", (object)Time(), (object)ex.ToString()));
+                WriteTraceLog(string.Format("{0} Write Log File Fail, Reason:\n{1}", Time(), ex.ToString()));
             }
             finally
             {
@@ -150,7 +150,7 @@ namespace SetupLibrary
             }
             catch (Exception ex)
             {
-                WriteTraceLog(string.Format("Create Folder Exception, Reason:\n{0}", (object)ex.ToString()));
+                WriteTraceLog(string.Format("Create Folder Exception, Reason:\n{0}", ex.ToString()));
             }
             return false;
         }
@@ -165,14 +165,14 @@ namespace SetupLibrary
                 foreach (string file in Directory.GetFiles(folder))
                 {
                     FileInfo fileInfo = new FileInfo(file);
-                    if (fileInfo.LastWriteTime < DateTime.Now.AddDays((double)-days))
+                    if (fileInfo.LastWriteTime < DateTime.Now.AddDays(-days))
                         fileInfo.Delete();
                 }
                 return true;
             }
             catch (Exception ex)
             {
-                WriteTraceLog(string.Format("Delete Files Exception, Reason:\n{0}", (object)ex.ToString()));
+                WriteTraceLog(string.Format("Delete Files Exception, Reason:\n{0}", ex.ToString()));
             }
             return false;
         }
