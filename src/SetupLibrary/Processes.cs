@@ -301,7 +301,7 @@ namespace SetupLibrary
                         // asynchronously keeps a full pipe buffer from stalling the child while
                         // this thread waits.
                         exe.OutputDataReceived += OutputHandler;
-                        exe.ErrorDataReceived += ErroHandler;
+                        exe.ErrorDataReceived += ErrorHandler;
                     }
                     exe.Start();
                     if (redirectOutput)
@@ -330,7 +330,7 @@ namespace SetupLibrary
             Logger.WriteLine(Logger.Loglevel.INFO, e.Data);
         }
 
-        private static void ErroHandler(object sender, DataReceivedEventArgs e)
+        private static void ErrorHandler(object sender, DataReceivedEventArgs e)
         {
             // Empty lines and the end-of-stream null are not logged as errors.
             if (!string.IsNullOrEmpty(e.Data))
