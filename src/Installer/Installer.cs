@@ -15,7 +15,7 @@ namespace Installer {
             SetupLibrary.Registry.ProgramRegSubKey = Parameters.ProgramRegSubKey;
 
             Logger.Open(true, Parameters.AppName, "Installer");
-            Logger.WriteLine(Logger.Loglevel.INFO, "----------------------------Installer Start: {0}----------------------------", Parameters.AppName.ToString());
+            Logger.WriteLine(Logger.Loglevel.INFO, "----------------------------Installer Start: {0}----------------------------", Parameters.AppName);
             Logger.WriteLine(Logger.Loglevel.INFO, "Enable Debug Mode: {0}, Edition: {1}", Registry.DebugEnable, Params.Edition);
             // Parse arguments.
             if (!Arguments.Parse(args)) {
@@ -34,7 +34,7 @@ namespace Installer {
                     ret = Convert.ToInt32(Admin.ExecuteAs(FileSystem.GetExePath(null), Arguments.Print("", "", " ", "=")));
                 }
             }
-            Logger.WriteLine(Logger.Loglevel.INFO, "----------------------------Installer End: {0}----------------------------", Parameters.AppName.ToString());
+            Logger.WriteLine(Logger.Loglevel.INFO, "----------------------------Installer End: {0}----------------------------", Parameters.AppName);
             Logger.Close();
             return ret;
         }

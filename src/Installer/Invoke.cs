@@ -36,7 +36,7 @@ namespace Installer {
                 case InvokeType.InteractiveInstall:
                 case InvokeType.SilentInstall:
                     // Invoke Setup Process.
-                    return Processes.RunAndWaitExit(processPath, false, $"\"{Parameters.AppName}\" \"{launch}\" \"{edition}\" \"{installFolder}\"", true, false) && Processes.RunAndWaitExit(Path.Combine(Parameters.ProcessFolder, "Setup.exe"), true, $"job={"install"} edition={edition} hideshortcut={hideshortcut}", true, false);
+                    return Processes.RunAndWaitExit(processPath, false, $"\"{Parameters.AppName}\" \"{launch}\" \"{edition}\" \"{installFolder}\"", true, false) && Processes.RunAndWaitExit(Path.Combine(Parameters.ProcessFolder, "Setup.exe"), true, $"job=install edition={edition} hideshortcut={hideshortcut}", true, false);
                 case InvokeType.SilentReinstall:
                 case InvokeType.SilentUninstall:
                     return Processes.RunAndWaitExit(processPath, false, $"\"{Parameters.AppName}\" \"{Parameters.PackageId}\"", true, false);

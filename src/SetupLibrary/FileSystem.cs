@@ -6,11 +6,11 @@ using System.Reflection;
 namespace SetupLibrary {
     class FileSystem {
         internal static string GetExeName() {
-            return Path.GetFileName((Process.GetCurrentProcess().MainModule).FileName);
+            return Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName);
         }
 
         internal static string GetExePureName() {
-            return Path.GetFileNameWithoutExtension((Process.GetCurrentProcess().MainModule).FileName);
+            return Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().MainModule.FileName);
         }
 
         /// <summary>

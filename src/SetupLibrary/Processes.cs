@@ -160,7 +160,7 @@ namespace SetupLibrary
                     Logger.WriteLine(Logger.Loglevel.ERROR, "Close Process Exception, Reason:\n{0}", ex.ToString());
                     // Counted as Kill only if the process exits within the timeout after the kill;
                     // otherwise it counts as Fail.
-                    if (Kill(new List<Process>() { p }.ToArray(), timeoutExitProcess) > 0)
+                    if (Kill(new[] { p }, timeoutExitProcess) > 0)
                     {
                         result.Kill += 1;
                     }
