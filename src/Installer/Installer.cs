@@ -118,11 +118,11 @@ namespace Installer {
             } finally {
                 // The lock is closed before the folder is deleted, since an open handle keeps its
                 // file from being removed.
-                if (lockFile != null)
+                if (lockFile != null) {
                     lockFile.Close();
-                lockFile?.Dispose();
-                if (lockFile != null)
                     FileSystem.DeleteFolder(Parameters.ProgramTempDir);
+                }
+                lockFile?.Dispose();
             }
             return result;
         }
