@@ -19,7 +19,7 @@ namespace Installer.Tests {
                 Assert.Equal(254, run.ExitCode);
                 Assert.Contains(run.Log, line => line.Contains("Parse Arguments Fail"));
                 Assert.DoesNotContain(run.Log, line => line.Contains("Copy Embedded File") || line.Contains("Invoke Object"));
-                Assert.False(Directory.Exists(Sandbox.InstallerTempDir));
+                Assert.False(Directory.Exists(Parameters.ProgramTempDir));
             }
         }
 
@@ -32,7 +32,7 @@ namespace Installer.Tests {
             string values = File.ReadAllText(Directory.GetFiles(registry, "values.xml", SearchOption.AllDirectories).Single());
             Assert.Contains($"name=\"{Parameters.PreInstallSubKey}\"", values);
             Assert.Contains($">{Parameters.PreInstallTrue}<", values);
-            Assert.False(Directory.Exists(Sandbox.InstallerTempDir));
+            Assert.False(Directory.Exists(Parameters.ProgramTempDir));
         }
 
         [Fact]

@@ -16,7 +16,6 @@ namespace Installer.Tests {
     static class Sandbox {
         static readonly string Root = Path.Combine(Path.GetTempPath(), "Installer.Tests", Guid.NewGuid().ToString("N"));
         static readonly string RegistryPath = Path.Combine(Root, "registry");
-        internal static readonly string InstallerTempDir = Path.Combine(Path.GetTempPath(), Parameters.AppName + " Installer");
 
         static Sandbox() {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryPath);
